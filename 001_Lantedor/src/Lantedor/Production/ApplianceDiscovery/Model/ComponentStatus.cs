@@ -1,0 +1,10 @@
+namespace Lantedor.Production.ApplianceDiscovery.Model
+{
+    public enum ComponentStatus
+    {
+        Other,
+        Ok,
+        Warning,
+        Error,
+    }
+}

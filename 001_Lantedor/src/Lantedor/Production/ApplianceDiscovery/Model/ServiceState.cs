@@ -1,0 +1,9 @@
+namespace Lantedor.Production.ApplianceDiscovery.Model
+{
+    public enum ServiceState
+    {
+        NotInstalled,
+        Started,
+        Stopped
+    }
+}

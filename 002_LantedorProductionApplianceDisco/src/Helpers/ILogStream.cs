@@ -1,0 +1,7 @@
+namespace Lantedor.Production.ApplianceDiscovery.Lib.Helpers
+{
+    public interface ILogStream
+    {
+        void WriteLine(string message);
+    }
+}
