@@ -63,7 +63,11 @@ namespace Lantedor.Production.ApplianceDiscovery.Tests
                 Assert.Equal("alpha@10.27.28.2 beta@10.27.28.3", Found(discoverer.SbcDictionary));
                 Assert.All(discoverer.SbcDictionary, n => Assert.Null(n.LockStatus));
 
+                // A caller still reading the last list is not disturbed by the next detection.
+                var reading = discoverer.SbcDictionary.GetEnumerator();
+                Assert.True(reading.MoveNext());
                 discoverer.PerfomSingleDetection(Broadcasts, true);
+                Assert.True(reading.MoveNext());
                 Assert.Equal("alpha@10.27.28.2 beta@10.27.28.3", Found(discoverer.SbcDictionary));
                 Assert.All(discoverer.SbcDictionary, n => Assert.Equal("unlocked", n.LockStatus));
 
@@ -106,6 +110,17 @@ namespace Lantedor.Production.ApplianceDiscovery.Tests
                 var stoppedAt = cycles;
                 Thread.Sleep(1500);
                 Assert.Equal(stoppedAt, cycles);
+
+                // A cycle that fails still waits the interval before the next one.
+                discoverer.IntervalMs = 2000;
+                discoverer.OperationCycled += (sender, e) => throw new InvalidOperationException();
+                found.Reset();
+                discoverer.StartDiscoverer();
+                Assert.True(found.Wait(10000));
+                stoppedAt = cycles;
+                Thread.Sleep(1500);
+                Assert.Equal(stoppedAt, cycles);
+                discoverer.StopDiscoverer();
             }
         }
     }

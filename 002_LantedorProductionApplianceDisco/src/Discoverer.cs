@@ -127,9 +127,8 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
                     Name = "GSDT DISCOVERER",
                     IsBackground = true
                 };
+                m_thread.Start();
             }
-
-            m_thread.Start();
         }
 
         // 個 StopDiscoverer
@@ -178,6 +177,8 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
                 }
                 
                 var splitMessage = Encoding.Default.GetString(pair.Value).Trim('\0').Split(new [] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                if (splitMessage.Length == 0)
+                    continue;
                 if (withLock)
                 {
                     if (splitMessage.Length == 2)
@@ -254,12 +255,12 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         //===================
         private void DiscoveryOperation(IEnumerable<IPAddress> broadcastAddresses, ushort timeout, ushort version, bool withLock = false)
         {           
-            
-            SbcDictionary.Clear();
+            var nodes = new List<DiscoveredNode>();
             foreach (var address in broadcastAddresses)
             {
-                SbcDictionary.AddRange(Discovery(address, timeout, version, withLock));
+                nodes.AddRange(Discovery(address, timeout, version, withLock));
             }
+            SbcDictionary = nodes;
             OnOperationCycle(EventArgs.Empty);
         }
 
@@ -275,13 +276,13 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
                 try
                 {
                     DiscoveryOperation(NetworkHelpers.GetAllHostBroadcastAddresses(), TimeoutMs, m_discoProtocolVersion, WithLockInfo);
-                    Thread.Sleep(IntervalMs);
                 }
                 catch
                     // ReSharper disable once EmptyGeneralCatchClause
                 {
-                    // This action cannot fail
+                    // A failed cycle is tried again after the interval
                 }
+                Thread.Sleep(IntervalMs);
             }
         }
         private static readonly object _sync = new object();

@@ -124,9 +124,11 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib.Helpers
         /// <returns>True if it can ping the host under the dela specified.</returns>
         public static Boolean IsHostReachable(string hostName, int delayMs)
         {
-            var pingSender = new Ping();
-            var reply = pingSender.Send(hostName, delayMs);
-            return (reply != null && reply.Status == IPStatus.Success);
+            using (var pingSender = new Ping())
+            {
+                var reply = pingSender.Send(hostName, delayMs);
+                return (reply != null && reply.Status == IPStatus.Success);
+            }
         }
     }
 }

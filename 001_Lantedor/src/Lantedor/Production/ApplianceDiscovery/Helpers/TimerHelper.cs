@@ -32,10 +32,11 @@ namespace Lantedor.Production.ApplianceDiscovery.Helpers
             {
                 if (m_timer != null)
                 {
-                    var resetEvent = new AutoResetEvent(false);
-
-                    m_timer.Dispose(resetEvent);
-                    WaitHandle.WaitAll(new WaitHandle[] {resetEvent}, TimeSpan.FromMinutes(2));
+                    using (var resetEvent = new AutoResetEvent(false))
+                    {
+                        m_timer.Dispose(resetEvent);
+                        WaitHandle.WaitAll(new WaitHandle[] {resetEvent}, TimeSpan.FromMinutes(2));
+                    }
 
                     m_timer = null;
                 }

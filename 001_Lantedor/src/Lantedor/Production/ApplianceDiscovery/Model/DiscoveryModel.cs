@@ -39,7 +39,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Model
 
         private void DiscovererOnOperationCycled(object sender, EventArgs e)
         {
-            // The discoverer clears and refills its list on the next cycle, so it is copied here.
+            // The discoverer hands over a new list each cycle; this one is copied before it is posted.
             var nodes = m_discoverer.SbcDictionary.ToList();
             m_context.Post(state =>
             {
