@@ -1,6 +1,6 @@
 /*
- * Keeps the rows that the main window lists, fed by one background Discoverer. Each cycle's nodes
- * are copied on the discoverer's thread, then applied on the SynchronizationContext captured at
+ * Keeps the rows that the main window lists, fed by one background Discoverer. Each cycle's list of
+ * nodes is taken on the discoverer's thread, then applied on the SynchronizationContext captured at
  * construction (the window's UI thread): a node whose IP has a row refreshes that row, a new node
  * adds a row and the rows are sorted by name. Rows not seen in a cycle stay; LastUpdate tells when
  * they were last seen.
@@ -39,8 +39,8 @@ namespace Lantedor.Production.ApplianceDiscovery.Model
 
         private void DiscovererOnOperationCycled(object sender, EventArgs e)
         {
-            // The discoverer hands over a new list each cycle; this one is copied before it is posted.
-            var nodes = m_discoverer.SbcDictionary.ToList();
+            // The discoverer hands over a new list each cycle and leaves it unchanged after.
+            var nodes = m_discoverer.SbcDictionary;
             m_context.Post(state =>
             {
                 var added = false;
