@@ -7,7 +7,7 @@ using Lantedor.Production.ApplianceDiscovery.Lib.Helpers;
 
 namespace Lantedor.Production.ApplianceDiscovery.Lib
 {
-    // 書 SandBoxComputer object gets built when the remote machine respond on the discovery query.
+    // SandBoxComputer object gets built when the remote machine respond on the discovery query.
     //==============
     public class Discoverer
     {
@@ -18,17 +18,17 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         private List<DiscoveredNode> m_sbcDictionary;
         private Thread m_thread;
 
-        //蜿窶攫｡ ctor
+        // ctor
         //===============
         public Discoverer()
         {
             SbcDictionary = new List<DiscoveredNode>();
         }
 
-        // 書 Public Methods
+        // Public Methods
         //==================
 
-        // 個 Property
+        // Property
         // Discovery protocol version (default to 0x0701)
         //====================
         public ushort DiscoProtocolVersion
@@ -37,12 +37,12 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             set { m_discoProtocolVersion = value; }
         }
 
-        // 個 Property
+        // Property
         // Timeout in Ms (default to 500)
         //====================
         public ushort TimeoutMs { get; set; } = 500;
 
-        // 個 Property
+        // Property
         // Time in milliseconds to cycle the discovery service.
         //====================
         public int IntervalMs
@@ -60,7 +60,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             }
         }
 
-        // 個 Property
+        // Property
         // SandBoxComputer object discovered
         //===========
         public List<DiscoveredNode> SbcDictionary
@@ -78,19 +78,19 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             }
         }
 
-        // 個 Property
+        // Property
         // Query the lock status of the device and populate the LockStatus property
         //===========
         public bool WithLockInfo { get; set; }
 
-        // 個 Event
+        // Event
         //=========
         public event EventHandler OperationCycled;
 
         protected virtual void OnOperationCycle(EventArgs e)
             => OperationCycled?.Invoke(this, e);
 
-        // 書 Static methods
+        // Static methods
         //==================
 
         // SandBoxComputer Discovery with the default protocol version.
@@ -103,7 +103,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             ushort timeout, ushort version)
             => SendCmd(opcode, remoteIp, payload, timeout, version);
 
-        // 個 PerfomSingleDetection
+        // PerfomSingleDetection
         // Perform a single discovery operation (don't use a thread)
         //=================
         public void PerfomSingleDetection(List<IPAddress> broadcastAddresses, bool withLock = false)
@@ -113,7 +113,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             DiscoveryOperation(broadcastAddresses, TimeoutMs, m_discoProtocolVersion, withLock);
         }
 
-        // 個 StartDiscoverer
+        // StartDiscoverer
         // Start the automated discovery service operations
         //=================
         public void StartDiscoverer()
@@ -131,7 +131,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             }
         }
 
-        // 個 StopDiscoverer
+        // StopDiscoverer
         // Stop the discovery service from running (Can take up to TimeoutMs)
         //=================
         public void StopDiscoverer()
@@ -150,7 +150,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         // Private 
         //==============
 
-        // 個 Discovery
+        // Discovery
         // this is centric function to perform a discovery
         //===============
         private static IEnumerable<DiscoveredNode> Discovery(IPAddress remoteIp, ushort timeout, ushort version, bool withLock = false)
@@ -215,7 +215,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return results;
         }
 
-        // 個 SendCmd
+        // SendCmd
         // Local static function to send command and return list of reply in IpPayload.
         //===================
         private static Dictionary<IPAddress, byte[]> SendCmd(ushort opcode, IPAddress remoteIp, string payload,
@@ -250,7 +250,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             }
         }
 
-        // 個 DiscoveryOperation
+        // DiscoveryOperation
         // Discover sandbox computers (this is the actual operation, not the service).
         //===================
         private void DiscoveryOperation(IEnumerable<IPAddress> broadcastAddresses, ushort timeout, ushort version, bool withLock = false)
@@ -264,7 +264,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             OnOperationCycle(EventArgs.Empty);
         }
 
-        // 個 DiscoveryOperations
+        // DiscoveryOperations
         // Using the specified sleep time interval, the method will call DiscoveryOperation continusly.
         // this method is called by the discoverThread and runs until the discoverer is stopped.
         // We just want to make sure that all possible broadcast address for all the host hardware are scan.

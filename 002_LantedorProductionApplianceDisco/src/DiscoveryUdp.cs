@@ -7,7 +7,7 @@ using System.Net.Sockets;
 namespace Lantedor.Production.ApplianceDiscovery.Lib
 {
     //==================
-    // 書 Discovery packet payload.
+    // Discovery packet payload.
     //==================
     public class DiscoveryPacket
     {
@@ -20,7 +20,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         public byte[] Payload { get; set; }
     }
 
-    // 書 Discovery tool UDP protocol base class.
+    // Discovery tool UDP protocol base class.
     //================
     public class DiscoveryUdp : IDisposable
     {
@@ -41,7 +41,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         private readonly UdpClient m_udpClient;
         private ushort m_nextSeqNum;
 
-        //蜿窶攫｡ Constructor
+        // Constructor
         //============
         public DiscoveryUdp()
         {
@@ -51,7 +51,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             m_nextSeqNum = (ushort)new Random().Next(65535); // pick a random seq number
         }
 
-        //蜿窶攫｡ Constructor with timeout.
+        // Constructor with timeout.
         public DiscoveryUdp(ushort timeout)
         {
             if (timeout < 500)
@@ -62,17 +62,17 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             m_nextSeqNum = (ushort)new Random().Next(65535); // pick a random seq number
         }
 
-        //蜿窶攫｡ IDisposable impl
+        // IDisposable impl
         //============
         public void Dispose()
         {
             m_udpClient?.Close();
         }
 
-        // 書 Public methods
+        // Public methods
         //==============
 
-        // 個 AssemblePacket
+        // AssemblePacket
         // Sharp Discovery protocol header : |(G,S,D,T), 4bytes|(version),2bytes | (Data length),2bytes | (cmd),2bytes | (sequencenum) ,2bytes|(Body),Var| (CRC),2bytes|.
         // Static method, default protocol version
         //==============
@@ -86,7 +86,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return AssyPkt(payloadBytes, cmd, seqNum, version);
         }
 
-        // 個 DisassemblePacket
+        // DisassemblePacket
         // Static method
         //===============                
         public static DiscoveryPacket DisassemblePacket(byte[] packetBytes)
@@ -94,7 +94,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return DisassyPkt(packetBytes);
         }
 
-        // 個 GetNextSeqNum
+        // GetNextSeqNum
         //===============
         public ushort GetNextSeqNum()
         {
@@ -102,7 +102,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
                 return m_nextSeqNum++;
         }
 
-        // 個 UdpReceiveAllReplies
+        // UdpReceiveAllReplies
         // Receive and filter received packet according to specified values.
         //================ 
         // Instance method, default protocol version
@@ -119,7 +119,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return ReceiveAllReplies(ipAddr, expectCmd, expectSeqNum, version);
         }
 
-        // 個 UdpSendCommand
+        // UdpSendCommand
         //================ 
         public void UdpSendCommand(IPAddress ipAddr, byte[] cmdPkt)
         {
@@ -131,7 +131,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         // Private stuff
         //==============
 
-        // 個 AssyPkt
+        // AssyPkt
         // Sharp Discovery protocol header : |(G,S,D,T), 4bytes|(version),2bytes | (Data length),2bytes | (cmd),2bytes | (sequencenum) ,2bytes|(Body),Var| (CRC),2bytes|.
         // Static
         //=================
@@ -163,7 +163,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return uCmdPkt;
         }
 
-        // 個 CheckCrc
+        // CheckCrc
         //=============
         private static void CheckCrc(byte[] packetBytes)
         {
@@ -176,7 +176,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
                 throw new Exception("Bad CRC");
         }
 
-        // 個 CheckHeader
+        // CheckHeader
         //==============
         // Validate packet.
         private static void CheckHeader(byte[] packetBytes, out ushort cmd, out ushort seqnum, out ushort version)
@@ -205,7 +205,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
                 throw new Exception("Bad length");
         }
 
-        // 個 ComputeHeader
+        // ComputeHeader
         // Compute header from payload.
         //================
         private static byte[] ComputeHeader(int payloadLength, ushort cmd, ushort seqNum, ushort version)
@@ -232,7 +232,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return header;
         }
 
-        // 個 DisassyPkt
+        // DisassyPkt
         //============
         // Disassemble packet.
         private static DiscoveryPacket DisassyPkt(byte[] packetBytes)
@@ -251,7 +251,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return new DiscoveryPacket { Cmd = cmd, SeqNum = seqNum, Version = version, Payload = cmdPayloadPkt };
         }
 
-        // 個 Htons
+        // Htons
         // This is the conversion of the host/network code snippet in "C".
         //============
         private static ushort Htons(ushort x)
@@ -262,7 +262,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return res;
         }
 
-        // 個 PaddedLength
+        // PaddedLength
         // Compute lenght to use based on payload size.
         //================
         private static int PaddedLength(int payloadLength)
@@ -273,7 +273,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             return payloadLength + rest;
         }
 
-        // 個 ReceiveAllReplies
+        // ReceiveAllReplies
         // Private instance function to process network receive and gather all datagrams.
         //===================
         private Dictionary<IPAddress, byte[]> ReceiveAllReplies(IPAddress ipAddr, ushort expectCmd,
