@@ -60,20 +60,20 @@ namespace Lantedor.Production.ApplianceDiscovery.Tests
             {
                 var discoverer = new Discoverer();
                 discoverer.PerfomSingleDetection(Broadcasts);
-                Assert.Equal("alpha@10.27.28.2 beta@10.27.28.3", Found(discoverer.SbcDictionary));
-                Assert.All(discoverer.SbcDictionary, n => Assert.Null(n.LockStatus));
+                Assert.Equal("alpha@10.27.28.2 beta@10.27.28.3", Found(discoverer.DiscoveredNodes));
+                Assert.All(discoverer.DiscoveredNodes, n => Assert.Null(n.LockStatus));
 
                 // A caller still reading the last list is not disturbed by the next detection.
-                var reading = discoverer.SbcDictionary.GetEnumerator();
+                var reading = discoverer.DiscoveredNodes.GetEnumerator();
                 Assert.True(reading.MoveNext());
                 discoverer.PerfomSingleDetection(Broadcasts, true);
                 Assert.True(reading.MoveNext());
-                Assert.Equal("alpha@10.27.28.2 beta@10.27.28.3", Found(discoverer.SbcDictionary));
-                Assert.All(discoverer.SbcDictionary, n => Assert.Equal("unlocked", n.LockStatus));
+                Assert.Equal("alpha@10.27.28.2 beta@10.27.28.3", Found(discoverer.DiscoveredNodes));
+                Assert.All(discoverer.DiscoveredNodes, n => Assert.Equal("unlocked", n.LockStatus));
 
                 appliance.SeqNumShift = 1;
                 discoverer.PerfomSingleDetection(Broadcasts);
-                Assert.Empty(discoverer.SbcDictionary);
+                Assert.Empty(discoverer.DiscoveredNodes);
             }
         }
 
@@ -100,7 +100,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Tests
                 discoverer.OperationCycled += (sender, e) =>
                 {
                     Interlocked.Increment(ref cycles);
-                    if (Found(discoverer.SbcDictionary) == "alpha@10.27.28.2 beta@10.27.28.3")
+                    if (Found(discoverer.DiscoveredNodes) == "alpha@10.27.28.2 beta@10.27.28.3")
                         found.Set();
                 };
                 discoverer.StartDiscoverer();

@@ -15,14 +15,14 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         //============
         private int m_intervalMs;
         private volatile bool m_run;
-        private List<DiscoveredNode> m_sbcDictionary;
+        private List<DiscoveredNode> m_discoveredNodes;
         private Thread m_thread;
 
         // ctor
         //===============
         public Discoverer()
         {
-            SbcDictionary = new List<DiscoveredNode>();
+            DiscoveredNodes = new List<DiscoveredNode>();
         }
 
         // Public Methods
@@ -63,18 +63,18 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         // Property
         // SandBoxComputer object discovered
         //===========
-        public List<DiscoveredNode> SbcDictionary
+        public List<DiscoveredNode> DiscoveredNodes
         {
             get
             {
                 lock (_sync)
-                    return m_sbcDictionary;
+                    return m_discoveredNodes;
             }
 
             set
             {
                 lock (_sync)
-                    m_sbcDictionary = value;
+                    m_discoveredNodes = value;
             }
         }
 
@@ -260,7 +260,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
             {
                 nodes.AddRange(Discovery(address, timeout, version, withLock));
             }
-            SbcDictionary = nodes;
+            DiscoveredNodes = nodes;
             OnOperationCycle(EventArgs.Empty);
         }
 

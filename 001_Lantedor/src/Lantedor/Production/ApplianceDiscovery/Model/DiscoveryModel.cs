@@ -40,7 +40,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Model
         private void DiscovererOnOperationCycled(object sender, EventArgs e)
         {
             // The discoverer hands over a new list each cycle and leaves it unchanged after.
-            var nodes = m_discoverer.SbcDictionary;
+            var nodes = m_discoverer.DiscoveredNodes;
             m_context.Post(state =>
             {
                 var added = false;
