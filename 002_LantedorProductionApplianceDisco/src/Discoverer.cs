@@ -240,8 +240,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
                 //Wait for answer.
                 try
                 {
-                    var answser = discoverUdp.UdpReceiveAllReplies(remoteIp, opcode, seqNum, version);
-                    return answser;
+                    return discoverUdp.UdpReceiveAllReplies(remoteIp, opcode, seqNum, version);
                 }
                 catch
                 {

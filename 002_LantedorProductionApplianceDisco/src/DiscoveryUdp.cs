@@ -258,8 +258,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         {
             var byte1 = x & 0xff;
             var byte2 = x >> 8;
-            var res = (ushort)((byte1 << 8) | byte2);
-            return res;
+            return (ushort)((byte1 << 8) | byte2);
         }
 
         // PaddedLength

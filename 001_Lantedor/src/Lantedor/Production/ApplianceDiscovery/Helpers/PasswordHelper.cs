@@ -35,7 +35,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Helpers
 
             // When the change came from the box itself, the box already holds this text, so it is
             // not written again.
-            if (!(bool) GetIsUpdating(passwordBox))
+            if (!GetIsUpdating(passwordBox))
             {
                 passwordBox.Password = (string)e.NewValue;
             }
