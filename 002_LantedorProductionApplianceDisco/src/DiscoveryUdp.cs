@@ -146,7 +146,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
 
             // Reserve for data + 2 bytes for CRC
             var fullLength = header.Length + PaddedLength(payloadBytes.Length);
-            var uCmdPkt = new byte[fullLength + 2];
+            var uCmdPkt = new byte[fullLength + Crc16.Size];
 
             // Copy header and body
             Array.Copy(header, 0, uCmdPkt, 0, header.Length);
@@ -167,7 +167,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
         //=============
         private static void CheckCrc(byte[] packetBytes)
         {
-            var dataLength = packetBytes.Length - 2;
+            var dataLength = packetBytes.Length - Crc16.Size;
 
             // Compute CRC and compare to received
             var crc16 = new Crc16();
@@ -201,7 +201,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
                 throw new Exception("Bad version");
 
             // Check datalen + 2 bytes for CRC
-            if (packetBytes.Length != (12 + dataL * 4) + 2)
+            if (packetBytes.Length != (12 + dataL * 4) + Crc16.Size)
                 throw new Exception("Bad length");
         }
 
