@@ -171,8 +171,8 @@ namespace Lantedor.Production.ApplianceDiscovery.Lib
 
             // Compute CRC and compare to received
             var crc16 = new Crc16();
-            var test = crc16.ComputeChecksumBytes(packetBytes, dataLength);
-            if (test[0] != packetBytes[dataLength + 1] || test[1] != packetBytes[dataLength])
+            var crcBytes = crc16.ComputeChecksumBytes(packetBytes, dataLength);
+            if (crcBytes[0] != packetBytes[dataLength + 1] || crcBytes[1] != packetBytes[dataLength])
                 throw new Exception("Bad CRC");
         }
 

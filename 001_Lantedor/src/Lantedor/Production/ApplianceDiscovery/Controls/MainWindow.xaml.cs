@@ -80,7 +80,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Controls
             await Task.Run(() =>
             {
                 m_model.StopDiscovery();
-            }).ContinueWith(bT =>
+            }).ContinueWith(task =>
             {
                 // The continuation is scheduled on the UI context captured in this handler,
                 // because Close must run on the window's thread. Its Close call re-enters the
@@ -106,11 +106,11 @@ namespace Lantedor.Production.ApplianceDiscovery.Controls
 
         private static Version GetExecutingAssemblyFileVersion()
         {
-            var assembly = Assembly.GetExecutingAssembly().Location;
-            if (assembly == null)
+            var assemblyPath = Assembly.GetExecutingAssembly().Location;
+            if (assemblyPath == null)
                 return null;
 
-            return new Version(FileVersionInfo.GetVersionInfo(assembly).FileVersion);
+            return new Version(FileVersionInfo.GetVersionInfo(assemblyPath).FileVersion);
         }
     }
 }

@@ -43,12 +43,12 @@ namespace Lantedor.Production.ApplianceDiscovery.Controls
             {
                 return m_rdpCommand ?? (m_rdpCommand = new RelayCommand(param =>
                 {
-                    string filr;
+                    string filePath;
                     // The user's temp folder is passed as the target location, and the resulting
-                    // path comes back through filr.
-                    RemoteDesktopHelper.Rdc(Path.GetTempPath(), m_hostName, m_name, "Admin", m_password, out filr, 768, 1024, false);
+                    // path comes back through filePath.
+                    RemoteDesktopHelper.Rdc(Path.GetTempPath(), m_hostName, m_name, "Admin", m_password, out filePath, 768, 1024, false);
                     // The quotes keep a path that contains spaces as one argument to mstsc.exe.
-                    Process.Start("mstsc.exe", $"\"{filr}\"");
+                    Process.Start("mstsc.exe", $"\"{filePath}\"");
                     Close();
                 }, param => !string.IsNullOrEmpty(Password)));
             }

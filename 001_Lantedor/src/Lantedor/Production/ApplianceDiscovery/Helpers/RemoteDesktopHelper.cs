@@ -26,7 +26,7 @@ namespace Lantedor.Production.ApplianceDiscovery.Helpers
             return encryptedString.ToString();
         }
 
-        public static void Rdc(string createDirectoryHelper, string server, string serverName, string username, string password, out string filepath, int desktopHeight, int desktopWidth, bool redirectDrives)
+        public static void Rdc(string targetDirectory, string server, string serverName, string username, string password, out string filepath, int desktopHeight, int desktopWidth, bool redirectDrives)
         {
             if (string.IsNullOrEmpty(server))
                 throw new ArgumentNullException("server", "Hostname cannot be null or empty!");
@@ -45,10 +45,10 @@ namespace Lantedor.Production.ApplianceDiscovery.Helpers
 
             string filename = $"RDC_{serverName ?? server}.rdp";
 
-            if (!Directory.Exists(createDirectoryHelper))
-                Directory.CreateDirectory(createDirectoryHelper);
+            if (!Directory.Exists(targetDirectory))
+                Directory.CreateDirectory(targetDirectory);
 
-            filepath = Path.Combine(createDirectoryHelper, filename);
+            filepath = Path.Combine(targetDirectory, filename);
 
             if (File.Exists(filepath))
                 File.Delete(filepath);
